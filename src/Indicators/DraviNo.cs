@@ -440,7 +440,7 @@ namespace NinjaTrader.NinjaScript.Indicators
     /// </summary>
     public class RequestController
     {
-        private const string ELLERO_API = @"https://api.ellero.example/api";
+        private readonly string ELLERO_API = Environment.GetEnvironmentVariable("ELLERO_API") ?? @"https://api.ellero.example/api";
         private const string UPDATE_ACTIVITY_URL = @"/linked-platform/update-activity";
         private const string ROUTE_ADD_TRADE = @"/ext/trades/add-by-script";
 
