@@ -165,9 +165,10 @@ public class DraviNoTests : IDisposable
 		var exitId = RoundTrip(NewAccount(), true, 100, 101);
 		Configure();
 
-		var trade = Assert.Single(WaitForTrades(1, 5 * 60 + 30));
-		Assert.Equal("1" + exitId, trade.GetProperty("tradeId").GetString());
-		Assert.Contains("1" + exitId, Keys());
+		// The historic pass also posts other tests' trades, as every account is in Account.All.
+		for (var waited = 0; waited < 330 && !Keys().Contains("1" + exitId); waited++)
+			Thread.Sleep(1000);
+		Assert.Single(Posted(AddTrade), trade => trade.GetProperty("tradeId").GetString() == "1" + exitId);
 	}
 
 	[Fact]
