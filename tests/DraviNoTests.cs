@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading;
+using System.Threading.Tasks;
 using NinjaTrader.Cbi;
 using NinjaTrader.NinjaScript;
 using NinjaTrader.NinjaScript.Indicators;
@@ -16,7 +17,7 @@ using Xunit;
 
 /// <summary>
 /// Each test does the host's part: its own accounts, token, Documents folder and journal stand-in.
-/// Earlier tests' indicators keep looping, so assertions look only at this test's token and keys.
+/// Every account stays in Account.All, so assertions look only at this test's token and keys.
 /// </summary>
 public class DraviNoTests : IDisposable
 {
@@ -163,12 +164,30 @@ public class DraviNoTests : IDisposable
 	public void TradeWithNoEventIsPostedByTheHistoricPass()
 	{
 		var exitId = RoundTrip(NewAccount(), true, 100, 101);
+		var busy = NewAccount();
+		var busyKeys = Enumerable.Range(1, 150).Select(number => number + RoundTrip(busy, true, 100, 101)).ToList();
+		var terminated = new DraviNo();
+		terminated.SetState(State.SetDefaults);
+		terminated.AutomationToken = "terminated" + token;
+		terminated.SetState(State.Configure);
+		terminated.SetState(State.Terminated);
 		Configure();
 
-		// The historic pass also posts other tests' trades, as every account is in Account.All.
-		for (var waited = 0; waited < 330 && !Keys().Contains("1" + exitId); waited++)
+		// Once the historic pass is posting the busy account's trades, an execution there starts a
+		// latest-trade pass over the same trades.
+		for (var waited = 0; waited < 3300 && !Keys().Contains(busyKeys[0]); waited++)
+			Thread.Sleep(100);
+		RoundTrip(busy, true, 100, 101);
+		for (var waited = 0; waited < 30 && !busyKeys.Append("1" + exitId).All(Keys().Contains); waited++)
 			Thread.Sleep(1000);
-		Assert.Single(Posted(AddTrade), trade => trade.GetProperty("tradeId").GetString() == "1" + exitId);
+		Thread.Sleep(2000);
+
+		// The historic pass also posts other tests' trades, as every account is in Account.All. Each
+		// is posted once, and the indicator terminated at the start posts none.
+		var tradeIds = Posted(AddTrade).Select(trade => trade.GetProperty("tradeId").GetString()).ToList();
+		Assert.Contains("1" + exitId, tradeIds);
+		Assert.Equal(tradeIds.Distinct(), tradeIds);
+		Assert.DoesNotContain("terminated" + token, new RequestController().GetRequest(AddTrade));
 	}
 
 	[Fact]
@@ -181,6 +200,20 @@ public class DraviNoTests : IDisposable
 
 		indicator.SetState(State.Terminated);
 		Assert.Equal(2, Posted(Activity).Count);
+	}
+
+	[Fact]
+	public async Task ApiThatDoesNotAnswerStopsNeitherConfigureNorTerminated()
+	{
+		var silent = new TcpListener(IPAddress.Loopback, 0);
+		silent.Start();
+		Environment.SetEnvironmentVariable("ELLERO_API", $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/api");
+		var configuring = Task.Run(Configure);
+		var finished = await Task.WhenAny(configuring, Task.Delay(TimeSpan.FromSeconds(60)));
+		silent.Stop();
+		Assert.Same(configuring, finished);
+		await configuring;
+		indicator.SetState(State.Terminated);
 	}
 
 	[Fact]
@@ -209,11 +242,12 @@ public class DraviNoTests : IDisposable
 		var day = new DateTime(2026, 12, 1, 10, 0, 0);
 		RoundTrip(account, true, 100, 98, 2, 50, day, day.AddHours(1));
 		RoundTrip(account, true, 100, 103, 1, 20, day.AddHours(2), day.AddDays(1));
+		RoundTrip(account, false, 100, 96, 1, 50, day.AddHours(3), day.AddHours(4));
 
-		var trades = WaitForTrades(2);
-		Assert.Equal(new[] { 98.0, 97.0 }, trades.Select(trade => trade.GetProperty("stopLossPrice").GetDouble()));
-		Assert.Equal(new[] { 100.0, 20.0 }, trades.Select(trade => trade.GetProperty("pipValue").GetDouble()));
-		Assert.Equal(new[] { false, true }, trades.Select(trade => trade.GetProperty("overnight").GetBoolean()));
+		var trades = WaitForTrades(3);
+		Assert.Equal(new[] { 98.0, 97.0, 104.0 }, trades.Select(trade => trade.GetProperty("stopLossPrice").GetDouble()));
+		Assert.Equal(new[] { 100.0, 20.0, 50.0 }, trades.Select(trade => trade.GetProperty("pipValue").GetDouble()));
+		Assert.Equal(new[] { false, true, false }, trades.Select(trade => trade.GetProperty("overnight").GetBoolean()));
 	}
 
 	[Fact]

@@ -50,6 +50,11 @@ namespace NinjaTrader.NinjaScript.Indicators
         /// </summary>
         private bool NeedToAdd;
 
+        /// <summary>
+        /// Set at Terminated; it wakes both background loops and ends them.
+        /// </summary>
+        private readonly System.Threading.ManualResetEventSlim LoopsStopped = new System.Threading.ManualResetEventSlim();
+
         protected override void OnStateChange()
         {
             if (State == State.SetDefaults)
@@ -88,8 +93,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // The sent keys must be loaded before the background loops start, otherwise the
                 // first pass would see an empty list and post every trade again.
                 RetrieveRegisterTrades();
-                // Both loops run forever and nothing in this class stops them, so they keep
-                // running after the Terminated state.
+                // Both loops run until the Terminated state.
                 Task.Run(() => { ReviewLatestTrades(); });
                 Task.Run(() => { ReviewHistoricTrades(); });
                 UpdateLastActivity();
@@ -103,6 +107,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     // removes the earlier subscription.
                     acc.ExecutionUpdate -= new EventHandler<ExecutionEventArgs>(AccountExecutionUpdated);
                 }
+                LoopsStopped.Set();
                 UpdateLastActivity();
             }
         }
@@ -138,30 +143,29 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         public void ReviewLatestTrades()
         {
-            while (true)
+            // Polls once a second, so a new trade is posted about one to two seconds after its
+            // execution event.
+            while (!LoopsStopped.Wait(1000)) // Waits 1s, or ends at Terminated.
             {
-                // Polls once a second, so a new trade is posted about one to two seconds after its
-                // execution event.
-                System.Threading.Thread.Sleep(1000); // Thread sleep for 1s.
                 if (NeedToAdd)
                 {
                     Print($"{DateTime.Now} | Ellero - Reviewing latest trades...");
-                    ProcessLatestTrade(LastExecutionArgs);
-                    // The flag is cleared after processing, so an event that arrives during the
-                    // pass is not processed until the next one.
+                    // The flag is cleared before processing, so an event that arrives during the
+                    // pass starts the next one.
                     NeedToAdd = false;
+                    // One pass at a time, so the two loops never post the same trade twice.
+                    lock (RegisteredTrades) ProcessLatestTrade(LastExecutionArgs);
                 }
             }
         }
 
         public void ReviewHistoricTrades()
         {
-            while (true)
+            // Waits first, so the first full recheck happens five minutes after start-up.
+            while (!LoopsStopped.Wait(5 * 60 * 1000)) // Waits 5 minutes, or ends at Terminated.
             {
-                // Waits first, so the first full recheck happens five minutes after start-up.
-                System.Threading.Thread.Sleep(5 * 60 * 1000); // Thread sleep for 5 minutes.
                 Print($"{DateTime.Now} | Ellero - Reviewing historic trades...");
-                ProcessHistoricTrades();
+                lock (RegisteredTrades) ProcessHistoricTrades();
             }
         }
 
@@ -206,11 +210,12 @@ namespace NinjaTrader.NinjaScript.Indicators
         }
 
         /// <summary>
-        /// Appends to the file before adding to the list, so a key is kept in memory only if it was
-        /// also written to the file.
+        /// Adds the key to the list before appending it to the file, so a key that can't be written
+        /// is still not posted again while the indicator runs.
         /// </summary>
         private void PersistTrade(string orderId)
         {
+            RegisteredTrades.Add(orderId);
             try
             {
                 var userDocsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ELLERO_LOGS);
@@ -219,7 +224,6 @@ namespace NinjaTrader.NinjaScript.Indicators
                     file.WriteLine(orderId);
                     file.Flush();
                 }
-                RegisteredTrades.Add(orderId);
             }
             catch (Exception)
             {
@@ -252,11 +256,14 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // is trade.ProfitCurrency.
                 var profit = priceDif * trade.Entry.Instrument.MasterInstrument.PointValue * trade.Quantity;
 
-                // A losing trade uses its exit as the stop. A winning trade uses entry minus the
-                // move size, even for shorts; for example entry 100 and exit 102 gives 98.
+                // A losing trade uses its exit as the stop. A winning trade puts it the move size
+                // beyond its entry on the losing side; for example a long from 100 to 102 gives 98,
+                // and a short from 100 to 98 gives 102.
                 var estimatedStop = profit < 0 
                     ? trade.Exit.Price
-                    : trade.Entry.Price - Math.Abs(priceDif);
+                    : trade.Entry.Order.IsLong
+                        ? trade.Entry.Price - Math.Abs(priceDif)
+                        : trade.Entry.Price + Math.Abs(priceDif);
 
                 // The "fee" is the point value times the quantity and is sent as pipValue, for
                 // example 50 times 2 contracts gives 100.
@@ -305,7 +312,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         /// <summary>
         /// Reports version and platform to the activity endpoint. It does nothing before Configure
-        /// has created the controller.
+        /// has created the controller, and a failed report is printed, not thrown.
         /// </summary>
         private void UpdateLastActivity()
         {
@@ -319,7 +326,14 @@ namespace NinjaTrader.NinjaScript.Indicators
                 $"\"platformID\": \"{platformID}\"" +
             "}";
 
-            REQUESTS.PostRequest(request, true, "POST");
+            try
+            {
+                REQUESTS.PostRequest(request, true, "POST");
+            }
+            catch (Exception e)
+            {
+                Print(e.StackTrace);
+            }
         }
     }
 
@@ -435,14 +449,15 @@ namespace NinjaTrader.NinjaScript.Indicators
     }
 
     /// <summary>
-    /// Issues blocking HTTP calls to the Ellero API. There is no timeout, so a call can hang its
-    /// thread indefinitely.
+    /// Issues blocking HTTP calls to the Ellero API. A call that gets no answer within 30 seconds
+    /// throws.
     /// </summary>
     public class RequestController
     {
         private readonly string ELLERO_API = Environment.GetEnvironmentVariable("ELLERO_API") ?? @"https://api.ellero.example/api";
         private const string UPDATE_ACTIVITY_URL = @"/linked-platform/update-activity";
         private const string ROUTE_ADD_TRADE = @"/ext/trades/add-by-script";
+        private const int TIMEOUT = 30 * 1000;
 
         private string currentURL;
 
@@ -450,7 +465,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             var request = (HttpWebRequest)WebRequest.Create(String.Format("{0}{1}", ELLERO_API, nextPath));
 
-            request.Timeout = -1;
+            request.Timeout = TIMEOUT;
             request.KeepAlive = true;
             request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 
@@ -473,7 +488,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             var request = (HttpWebRequest)WebRequest.Create(String.Format("{0}{1}", ELLERO_API, currentURL));
 
-            request.Timeout = -1;
+            request.Timeout = TIMEOUT;
             request.KeepAlive = true;
             request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             // ContentLength must equal the UTF-8 byte count, not the string length, or non-ASCII
