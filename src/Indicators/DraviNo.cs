@@ -82,12 +82,11 @@ namespace NinjaTrader.NinjaScript.Indicators
                  * so that we don't need to iterate over all the trades in order
                  * to process only the latest executions.
                  */
-                var accountAll = Account.All;
-                foreach (var acc in accountAll)
+                foreach (var acc in Account.All)
                 {
                     // Subscribes to every account that exists at configure time; accounts added
                     // later are only picked up by the five-minute historic pass.
-                    acc.ExecutionUpdate += new EventHandler<ExecutionEventArgs>(AccountExecutionUpdated);
+                    acc.ExecutionUpdate += AccountExecutionUpdated;
                 }
 
                 // The sent keys must be loaded before the background loops start, otherwise the
@@ -100,12 +99,11 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
             else if (State == State.Terminated)
             {
-                var accountAll = Account.All;
-                foreach (var acc in accountAll)
+                foreach (var acc in Account.All)
                 {
                     // A new delegate over the same method compares equal to the one added, so this
                     // removes the earlier subscription.
-                    acc.ExecutionUpdate -= new EventHandler<ExecutionEventArgs>(AccountExecutionUpdated);
+                    acc.ExecutionUpdate -= AccountExecutionUpdated;
                 }
                 LoopsStopped.Set();
                 UpdateLastActivity();
@@ -171,8 +169,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private void ProcessHistoricTrades()
         {
-            var accountAll = Account.All;
-            foreach (Account acc in accountAll)
+            foreach (Account acc in Account.All)
             {
                 var trades = SystemPerformance.Calculate(acc.Executions).AllTrades;
                 foreach (var trade in trades)
