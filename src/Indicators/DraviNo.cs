@@ -210,15 +210,15 @@ namespace NinjaTrader.NinjaScript.Indicators
         /// Adds the key to the list before appending it to the file, so a key that can't be written
         /// is still not posted again while the indicator runs.
         /// </summary>
-        private void PersistTrade(string orderId)
+        private void PersistTrade(string tradeKey)
         {
-            RegisteredTrades.Add(orderId);
+            RegisteredTrades.Add(tradeKey);
             try
             {
                 var userDocsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ELLERO_LOGS);
                 using (StreamWriter file = new StreamWriter(userDocsPath, true))
                 {
-                    file.WriteLine(orderId);
+                    file.WriteLine(tradeKey);
                     file.Flush();
                 }
             }
@@ -230,10 +230,10 @@ namespace NinjaTrader.NinjaScript.Indicators
         /// <summary>
         /// Exact, case-sensitive match against every stored key, a linear scan on each check.
         /// </summary>
-        public bool VerifyNotRegistered(string orderId)
+        public bool VerifyNotRegistered(string tradeKey)
         {
-            var equalPosition = RegisteredTrades.FirstOrDefault(positionId => positionId.Equals(orderId));
-            return equalPosition == null;
+            var equalKey = RegisteredTrades.FirstOrDefault(registeredKey => registeredKey.Equals(tradeKey));
+            return equalKey == null;
         }
 
         [NinjaScriptProperty]
@@ -262,9 +262,9 @@ namespace NinjaTrader.NinjaScript.Indicators
                         ? trade.Entry.Price - Math.Abs(priceDif)
                         : trade.Entry.Price + Math.Abs(priceDif);
 
-                // The "fee" is the point value times the quantity and is sent as pipValue, for
-                // example 50 times 2 contracts gives 100.
-                var fee = trade.Exit.Instrument.MasterInstrument.PointValue * trade.Quantity;
+                // The pip value is the point value times the quantity, for example 50 times 2
+                // contracts gives 100.
+                var pipValue = trade.Exit.Instrument.MasterInstrument.PointValue * trade.Quantity;
                 
                 var req = new TradeFromScript
                 (
@@ -282,7 +282,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     trade.Exit.Price,
                     estimatedStop,
                     trade.ProfitCurrency,
-                    fee,
+                    pipValue,
                     trade.Commission,
                     trade.Quantity,
                     !SameDay(trade.Entry.Time, trade.Exit.Time),
