@@ -253,14 +253,12 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // is trade.ProfitCurrency.
                 var profit = priceDif * trade.Entry.Instrument.MasterInstrument.PointValue * trade.Quantity;
 
-                // A losing trade uses its exit as the stop. A winning trade puts it the move size
-                // beyond its entry on the losing side; for example a long from 100 to 102 gives 98,
-                // and a short from 100 to 98 gives 102.
+                // A losing trade uses its exit as the stop. A winning trade mirrors its exit around
+                // its entry; for example a long from 100 to 102 gives 98, and a short from 100 to 98
+                // gives 102.
                 var estimatedStop = profit < 0 
                     ? trade.Exit.Price
-                    : trade.Entry.Order.IsLong
-                        ? trade.Entry.Price - Math.Abs(priceDif)
-                        : trade.Entry.Price + Math.Abs(priceDif);
+                    : trade.Entry.Price - (trade.Exit.Price - trade.Entry.Price);
 
                 // The pip value is the point value times the quantity, for example 50 times 2
                 // contracts gives 100.
